@@ -1,3 +1,4 @@
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(ralsaLia.Pages.Pages_Turno), @"mvc.1.0.razor-page", @"/Pages/Turno.cshtml")]
 namespace ralsaLia.Pages
 {
     #pragma warning disable 1591

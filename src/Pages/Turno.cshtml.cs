@@ -1,0 +1,11 @@
+using Microsoft.AspNetCore.Mvc.RazorPages;
+
+namespace ralsaLia.Pages
+{
+    public class TurnoModel : PageModel
+    {
+        public void OnGet()
+        {
+        }
+    }
+}
